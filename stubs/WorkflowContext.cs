@@ -1,0 +1,41 @@
+// Stand-in for the workflow context that the CRM host hands to each step: plain settable
+// properties that the caller fills in.
+using System;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Workflow;
+
+namespace Stubs
+{
+    public class WorkflowContext : IWorkflowContext
+    {
+        public Guid BusinessUnitId { get; set; }
+        public Guid CorrelationId { get; set; }
+        public int Depth { get; set; }
+        public Guid InitiatingUserId { get; set; }
+        public ParameterCollection InputParameters { get; set; }
+        public bool IsExecutingOffline { get; set; }
+        public bool IsInTransaction { get; set; }
+        public bool IsOfflinePlayback { get; set; }
+        public int IsolationMode { get; set; }
+        public string MessageName { get; set; }
+        public int Mode { get; set; }
+        public DateTime OperationCreatedOn { get; set; }
+        public Guid OperationId { get; set; }
+        public Guid OrganizationId { get; set; }
+        public string OrganizationName { get; set; }
+        public ParameterCollection OutputParameters { get; set; }
+        public EntityReference OwningExtension { get; set; }
+        public EntityImageCollection PostEntityImages { get; set; }
+        public EntityImageCollection PreEntityImages { get; set; }
+        public Guid PrimaryEntityId { get; set; }
+        public string PrimaryEntityName { get; set; }
+        public Guid? RequestId { get; set; }
+        public string SecondaryEntityName { get; set; }
+        public ParameterCollection SharedVariables { get; set; }
+        public Guid UserId { get; set; }
+        public IWorkflowContext ParentContext { get; set; }
+        public string StageName { get; set; }
+        public int WorkflowCategory { get; set; }
+        public int WorkflowMode { get; set; }
+    }
+}
