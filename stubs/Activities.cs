@@ -2,6 +2,7 @@
 // inside the CRM server: no served package provides it for .NET 10 or Mono. Only the members
 // that the step and its host use, with the framework's shapes.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace System.Activities
 {
@@ -25,15 +26,7 @@ namespace System.Activities
 
         public Guid WorkflowInstanceId { get; } = Guid.NewGuid();
 
-        public T GetExtension<T>() where T : class
-        {
-            foreach (object extension in extensions)
-            {
-                if (extension is T found)
-                    return found;
-            }
-            return null;
-        }
+        public T GetExtension<T>() where T : class => extensions.OfType<T>().FirstOrDefault();
     }
 
     public sealed class WorkflowInvoker

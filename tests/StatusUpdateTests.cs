@@ -1,20 +1,16 @@
-using System;
-using System.Activities;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using Dordalio.Cardiolog.Workflow;
-using Microsoft.Xrm.Sdk;
-using Stubs;
 using Xunit;
 
 public class StatusUpdateTests
 {
-    // Runs the step as the host does, against an HttpListener on 127.0.0.1 that answers with
-    // the given status; returns the queries it received and what the step threw.
-    private static (List<NameValueCollection> Queries, Exception Error, Guid Id) Run(bool withSetting, int status)
+    // Runs the example (the host's part) against an HttpListener on 127.0.0.1 that answers with
+    // the given status.
+    private static (int Code, string Output, List<NameValueCollection> Queries) Run(bool withSetting, int status)
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -35,29 +31,12 @@ public class StatusUpdateTests
             }
         });
 
-        InMemoryOrganizationService service = new InMemoryOrganizationService();
-        if (withSetting)
-        {
-            Entity setting = new Entity("int_cardiologconfiguration");
-            setting["int_name"] = "Cardiolog.API.URL";
-            setting["int_value"] = $"http://127.0.0.1:{port}/?apiKey=test";
-            service.Create(setting);
-        }
-        Entity record = new Entity("account");
-        record["int_cardiologid"] = "CL-1";
-        record["statecode"] = new OptionSetValue(0);
-        record.FormattedValues["statecode"] = "Active";
-        record["statuscode"] = new OptionSetValue(1);
-        record.FormattedValues["statuscode"] = "Open";
-        Guid id = service.Create(record);
-
-        WorkflowInvoker invoker = new WorkflowInvoker(new StatusUpdate());
-        invoker.Extensions.Add(new ConsoleTracingService());
-        invoker.Extensions.Add(new WorkflowContext { PrimaryEntityName = "account", PrimaryEntityId = id });
-        invoker.Extensions.Add(service);
-        Exception error = Record.Exception(() => invoker.Invoke());
+        StringWriter output = new StringWriter();
+        System.Console.SetOut(output);
+        string url = withSetting ? $"http://127.0.0.1:{port}/?apiKey=test" : "";
+        int code = Program.Main(new[] { url, "account", "CL-1", "Active", "Open" });
         listener.Stop();
-        return (queries, error, id);
+        return (code, output.ToString(), queries);
     }
 
     [Fact]
@@ -65,11 +44,11 @@ public class StatusUpdateTests
     {
         var run = Run(true, 200);
 
-        Assert.Null(run.Error);
+        Assert.Equal(0, run.Code);
         NameValueCollection query = Assert.Single(run.Queries);
         Assert.Equal("test", query["apiKey"]);
         Assert.Equal("CL-1", query["userName"]);
-        Assert.Equal(run.Id.ToString(), query["sessionId"]);
+        Assert.Contains($"Retrieving primary entity, ID={query["sessionId"]}.", run.Output);
         Assert.Equal("0", query["eventType"]);
         Assert.Equal("CRM | account | Active | Open", query["url"]);
     }
@@ -79,7 +58,8 @@ public class StatusUpdateTests
     {
         var run = Run(false, 200);
 
-        Assert.Equal("Configuration setting Cardiolog.API.URL is missing.", run.Error?.Message);
+        Assert.Equal(1, run.Code);
+        Assert.EndsWith("Configuration setting Cardiolog.API.URL is missing.", run.Output.TrimEnd());
         Assert.Empty(run.Queries);
     }
 
@@ -88,7 +68,8 @@ public class StatusUpdateTests
     {
         var run = Run(true, 500);
 
-        Assert.IsType<WebException>(run.Error);
+        Assert.Equal(1, run.Code);
+        Assert.Contains("(500)", run.Output);
         Assert.Single(run.Queries);
     }
 }
