@@ -82,12 +82,12 @@ namespace Dordalio.Cardiolog.Workflow
                     string url = string.Format(
                         "{0}&userName={1}&sessionId={2}&eventType={3}&url=CRM | {4} | {5} | {6}",
                         configURL,
-                        cardLogID,
+                        Uri.EscapeDataString(cardLogID),
                         id,
                         EVENT_ID,
                         primaryEntity,
-                        statecode,
-                        statuscode);
+                        Uri.EscapeDataString(statecode),
+                        Uri.EscapeDataString(statuscode));
 
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                     req.Method = "GET";
