@@ -72,8 +72,8 @@ namespace Dordalio.Cardiolog.Workflow
                 string cardLogID = primaryEntityResult["int_cardiologid"].ToString();
                 // Formatted values hold the display labels, not the option numbers, so the report
                 // carries readable text.
-                string statecode = primaryEntityResult.FormattedValues["statecode"].ToString();
-                string statuscode = primaryEntityResult.FormattedValues["statuscode"].ToString();
+                string statecode = primaryEntityResult.FormattedValues["statecode"];
+                string statuscode = primaryEntityResult.FormattedValues["statuscode"];
 
                 try
                 {
