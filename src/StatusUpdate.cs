@@ -60,8 +60,7 @@ namespace Dordalio.Cardiolog.Workflow
 
                 Guid id = context.PrimaryEntityId;
                 String primaryEntity = context.PrimaryEntityName;
-                String[] attrs = { "int_cardiologid", "statecode", "statuscode" };
-                ColumnSet EntityColumns = new ColumnSet(attrs);
+                ColumnSet EntityColumns = new ColumnSet("int_cardiologid", "statecode", "statuscode");
 
                 // Retrieve the primary entity that caused this workflow to run.
                 tracingService.Trace("Retrieving primary entity, ID={0}.", id);
